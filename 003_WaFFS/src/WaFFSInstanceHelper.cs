@@ -17,21 +17,16 @@ namespace WaFFS
             {
                 try
                 {               
-                    // Construction only stores a path and cannot fail on settings; load errors
-                    // come later from Start.
-                    this.waffsfolderinstancelist.Add(new WaFFSFolderInstance(fileInfo.FullName));                    
+                    // Start reads the settings, so a file that does not load is logged here and
+                    // left out, while the others still start.
+                    WaFFSFolderInstance instance = new WaFFSFolderInstance(fileInfo.FullName);
+                    instance.Start();
+                    this.waffsfolderinstancelist.Add(instance);                    
                 }   
                 catch (Exception ex)
                 {   
                     LogForDotNet.LogForDotNet.LogErrorMessage(string.Format("Error adding instance for settings file {0} the error was {1}",fileInfo.FullName,ex.Message));
                 }  
-            }
-
-            foreach (WaFFSFolderInstance instance in this.waffsfolderinstancelist)
-            {
-                // Start is not caught here, so one bad settings file stops the remaining instances
-                // from starting.
-                instance.Start();
             }
         }
 

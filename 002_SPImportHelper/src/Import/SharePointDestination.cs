@@ -253,6 +253,9 @@ namespace SPImportHelper.Import
 
             if (importmapping is ImportMapping_User)
                 SetListItemField(importmapping as ImportMapping_User, datarow, destinationfield);
+
+            if (importmapping is ImportMapping_ManagedMetaDataAutoAddCSOM)
+                SetListItemField(importmapping as ImportMapping_ManagedMetaDataAutoAddCSOM, datarow, destinationfield);
         }
 
         protected virtual void SetListItemField(ImportMapping_String importmapping, DataRow datarow, Field destinationfield)
@@ -281,8 +284,6 @@ namespace SPImportHelper.Import
                 termInfo = GetMultiTermInfoAutoAdd(_ClientContextUtility, _ClientContextUtility.Url, destinationfield, _FieldCollectionUtility, term, ref tField, _ListItem);
             else
                 termInfo = GetTermInfoAutoAdd(_ClientContextUtility, _ClientContextUtility.Url, destinationfield, _FieldCollectionUtility, term, ref tField, _ListItem);
-
-            termInfo = GetMultiTermInfoAutoAdd(_ClientContextUtility, _ClientContextUtility.Url, destinationfield, _FieldCollectionUtility, term, ref tField, _ListItem);
 
             //Set Field Value
             _ListItem[termInfo.hiddenTextFieldInternalName] = termInfo.termHTVal;
@@ -437,9 +438,8 @@ namespace SPImportHelper.Import
 
             var relevantFolder = currentFolderLevel.Folders.ToList();
 
-            // The name check is case-sensitive, while the server compares folder names without
-            // regard to case. A case-only difference therefore still tries to add the folder.
-            if (!relevantFolder.Any(f => f.Name.Equals(strFolderName)))
+            // The name check ignores case, as the server does when it compares folder names.
+            if (!relevantFolder.Any(f => f.Name.Equals(strFolderName, StringComparison.InvariantCultureIgnoreCase)))
             {
                 /*  Any Pending Request must be resolved before a folder under it can be created   */
                 if (_ClientContext.HasPendingRequest)

@@ -8,8 +8,6 @@ using System.ServiceModel;
 
 using Microsoft.IdentityModel;
 using Microsoft.IdentityModel.Protocols.WSTrust;
-using Microsoft.IdentityModel.Protocols.WSTrust.Bindings;
-using Microsoft.IdentityModel.SecurityTokenService;
 using Microsoft.SharePoint.Client;
 using SPImportHelper.Settings;
 
