@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using Microsoft.SharePoint.Client.Taxonomy;
 using SPImportHelper.Import;
+using SPImportHelper.Report;
 using SPImportHelper.Settings;
 using Xunit;
 
@@ -152,6 +156,51 @@ namespace Tests
             Assert.Equal("welcome", (string)page.Attribute("checkincomment"));
             Assert.NotNull(page.Attribute("published"));
             Assert.Null(page.Attribute("approved"));
+        }
+
+        /// <summary>
+        /// Runs the worker in a BackgroundWorker, as a desktop caller does, and gives its reports.
+        /// </summary>
+        static List<ImportProgress> RunWorker(DataSetImportSettings settings, bool cancel)
+        {
+            List<ImportProgress> reports = new List<ImportProgress>();
+            BackgroundWorker backgroundworker = new BackgroundWorker { WorkerReportsProgress = true, WorkerSupportsCancellation = true };
+            DataSetImportToSharePoint_Worker worker = new DataSetImportToSharePoint_Worker(settings, backgroundworker);
+            Exception failure = null;
+            ManualResetEvent finished = new ManualResetEvent(false);
+            backgroundworker.DoWork += (sender, e) => worker.StartImport();
+            backgroundworker.ProgressChanged += (sender, e) => { lock (reports) reports.Add((ImportProgress)e.UserState); };
+            backgroundworker.RunWorkerCompleted += (sender, e) => { failure = e.Error; finished.Set(); };
+
+            backgroundworker.RunWorkerAsync();
+            if (cancel)
+                backgroundworker.CancelAsync();
+            finished.WaitOne(10000);
+            TestSite.WaitFor(() => { lock (reports) return reports.Any(r => r.ImportStatus >= ImportProgress.Status.Paused); });
+
+            Assert.Null(failure);
+            return reports;
+        }
+
+        [Fact]
+        public void WorkerReportsProgressAndACancelPausesAfterTheCurrentRow()
+        {
+            TestSite.Copy();
+            string table = TestSite.Table(new[] { "Title" }, new[] { "a" }, new[] { "b" }, new[] { "c" });
+            DataSetImportSettings settings = TestSite.Settings(table, DestinationType.ListItem, "Contacts", "/sites/import/Lists/Contacts",
+                new ImportMapping_String { SourceColumn = "Title", DestinationField = "Title" });
+
+            List<ImportProgress> paused = RunWorker(settings, true);
+
+            Assert.Equal(new[] { "Successful", "Import", "Import" }, TestSite.Statuses(table));
+            Assert.Contains(paused, r => r.ImportStatus == ImportProgress.Status.Importing && r.TotalProcessed == 1 && r.PercentageProcessed == 33);
+            Assert.Contains(paused, r => r.ImportStatus == ImportProgress.Status.Paused && r.TotalProcessed == 1);
+
+            List<ImportProgress> resumed = RunWorker(settings, false);
+
+            Assert.Equal(new[] { "Successful", "Successful", "Successful" }, TestSite.Statuses(table));
+            Assert.Contains(resumed, r => r.ImportStatus == ImportProgress.Status.Importing && r.TotalProcessed == 1 && r.PercentageProcessed == 50);
+            Assert.Contains(resumed, r => r.ImportStatus == ImportProgress.Status.Completed && r.TotalProcessed == 2 && r.SuccessfulItems == 2);
         }
 
         [Theory]

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using SPImportHelper.Import;
+using SPImportHelper.Settings;
 using Xunit;
 
 namespace Tests
@@ -34,6 +36,18 @@ namespace Tests
 
             lock (RecordingListener.Events)
                 Assert.Contains("WaFFS|Error|disk full", RecordingListener.Events);
+        }
+
+        [Fact]
+        public void ImportMessagesReachTheSPImportHelperListeners()
+        {
+            TestSite.Copy();
+            string table = TestSite.Table(new[] { "Title" });
+
+            new DataSetImportToSharePoint(TestSite.Settings(table, DestinationType.ListItem, "Contacts", "/sites/import/Lists/Contacts")).StartImport();
+
+            lock (RecordingListener.Events)
+                Assert.Contains("SPImportHelper|Information|Loading the source data set", RecordingListener.Events);
         }
     }
 }
