@@ -20,11 +20,22 @@ namespace Tests
     {
         public const string Url = "http://localhost:8765/sites/import";
 
+        static readonly string Root = Path.Combine(Path.GetTempPath(), "waffs-tests");
+
+        /// <summary>
+        /// The folders of the last run are removed when a new run begins.
+        /// </summary>
+        static TestSite()
+        {
+            if (Directory.Exists(Root))
+                Directory.Delete(Root, true);
+        }
+
         public static string Folder { get; private set; }
 
         public static string NewFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "waffs-test-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
