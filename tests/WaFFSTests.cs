@@ -1,13 +1,30 @@
 using System;
+using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using WaFFS;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("Tests.ServiceTestsFirst", "Tests")]
 
 namespace Tests
 {
+    /// <summary>
+    /// The service reads its appSettings; under Mono, the taxonomy web service client loads
+    /// System.Web, which puts a web configuration system in place that no longer sees them. So
+    /// the service's tests run before the imports.
+    /// </summary>
+    public class ServiceTestsFirst : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName.EndsWith(nameof(WaFFSTests)) ? 0 : 1);
+        }
+    }
+
     /// <summary>
     /// Runs the service's start and stop, as mono-service does.
     /// </summary>
