@@ -113,6 +113,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AnUnreachableSiteFailsTheImportAfterItsRetriesAndLeavesTheRows()
+        {
+            TestSite.Copy();
+            string table = TestSite.Table(new[] { "Title" }, new[] { "a" });
+            DataSetImportSettings settings = TestSite.Settings(table, DestinationType.ListItem, "Contacts", "/sites/import/Lists/Contacts");
+            settings.DestinationSharePointSettings.DestinationListSettings.DestinationWebUrlAbsolute = "http://localhost:8765/sites/gone";
+
+            Assert.Throws<System.Net.WebException>(() => Import(settings));
+            Assert.Equal(new[] { "Import" }, TestSite.Statuses(table));
+        }
+
+        [Fact]
         public void FolderImportCreatesAFolderPerRow()
         {
             TestSite.Copy();

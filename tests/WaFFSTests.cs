@@ -132,7 +132,7 @@ namespace Tests
             TestSite.WaitFor(() => !File.Exists(imported));
             service.Stop();
             string kept = Drop(watched, "after.txt");
-            Thread.Sleep(3000);
+            Thread.Sleep(2000);
 
             Assert.False(File.Exists(imported));
             Assert.True(File.Exists(kept));
