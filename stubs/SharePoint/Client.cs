@@ -515,7 +515,11 @@ namespace Microsoft.SharePoint.Client
 
         public ListItem ListItemAllFields
         {
-            get { return Context.Read(site => new ListItem(Context, (string)Store.File(site, url).Parent.Attribute("title"), (int)Store.File(site, url).Attribute("id"))); }
+            get
+            {
+                XElement file = Context.Read(site => Store.File(site, url));
+                return new ListItem(Context, (string)file.Parent.Attribute("title"), (int)file.Attribute("id"));
+            }
         }
 
         public void CheckOut()
