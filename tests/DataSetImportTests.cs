@@ -142,8 +142,14 @@ namespace Tests
             TestSite.Copy();
             string table = TestSite.Table(new[] { "FileName", "Title", "Comment", "Publish", "PublishComment" }, new[] { "News.aspx", "News", "draft", "True", "go live" });
 
-            Import(TestSite.Settings(table, DestinationType.PublishingPage, "Pages", "/sites/import/Pages",
-                new ImportMapping_String { SourceColumn = "Title", DestinationField = "Title" }));
+            DataSetImportSettings settings = TestSite.Settings(table, DestinationType.PublishingPage, "Pages", "/sites/import/Pages",
+                new ImportMapping_String { SourceColumn = "Title", DestinationField = "Title" });
+            // Pages go to the root of Pages, so the settings name no DestinationSubFolder column.
+            settings.DestinationSharePointSettings.SourceColumns = new SourceColumns
+            {
+                DestinationFileName = "FileName", CheckInComment = "Comment", Publish = "Publish", PublishComment = "PublishComment", ContentType = "ContentType", PageLayoutASPXName = "Layout"
+            };
+            Import(settings);
 
             Assert.Equal(new[] { "Successful" }, TestSite.Statuses(table));
             XElement page = TestSite.Item("Pages", "/sites/import/Pages/News.aspx");

@@ -6,7 +6,7 @@ namespace SPImportHelper.Settings
     /// </summary>
     public class SourceColumns
     {
-        public string DestinationSubFolder { get; set; }
+        public string DestinationSubFolder { get; set; } = string.Empty;
         public string DestinationFileName { get; set; }
         public string SourceFileNameAndPath { get; set; }
         public string CheckInComment { get; set; }
