@@ -194,7 +194,8 @@ namespace Tests
             if (cancel)
                 backgroundworker.CancelAsync();
             finished.WaitOne(10000);
-            TestSite.WaitFor(() => { lock (reports) return reports.Any(r => r.ImportStatus >= ImportProgress.Status.Paused); });
+            // The reports arrive on pool threads in any order: one per processed row, then the last.
+            TestSite.WaitFor(() => { lock (reports) return reports.Any(r => r.ImportStatus >= ImportProgress.Status.Paused && reports.Count == r.TotalProcessed + 1); });
 
             Assert.Null(failure);
             return reports;
