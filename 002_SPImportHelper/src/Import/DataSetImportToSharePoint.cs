@@ -12,7 +12,7 @@ namespace SPImportHelper.Import
     public class DataSetImportToSharePoint
     {
         protected DataSetImportSettings _DataSetImportSettings;
-        protected ImportProgress _ImportProgress = new ImportProgress();
+        protected ImportProgress _ImportProgress;
         protected OleDbDataSetSource _DataSetSource;
         protected SharePointDestination _SharePointDestination;
         bool _Pause;
