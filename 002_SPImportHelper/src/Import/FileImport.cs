@@ -19,21 +19,28 @@ namespace SPImportHelper.Import
             if (!_FileSystemImportSettings.SourceFileSettings.ExcludedFileNames.Contains(_FileInfo.Name))
             {
                 ClientContext clientContext = new ClientContext(_FileSystemImportSettings.DestinationListSettings.DestinationWebUrlAbsolute);
-                clientContext.AuthenticationSettings(_FileSystemImportSettings.AuthenticationSettings);
-                if (clientContext.HasPendingRequest) { clientContext.ExecuteQueryDefaultRetry(); }
-
-                // The target is the destination folder plus the local file name, for example
-                // "/sites/a/Docs/" plus "x.pdf" gives "/sites/a/Docs/x.pdf".
-                string destinationFileUrlRelative = String.Format(@"{0}{1}", UrlHelper.EnsureTrailingSlash(_FileSystemImportSettings.DestinationListSettings.DestinationFolderUrlRelative), _FileInfo.Name);
-                using (FileStream fileStream = _FileInfo.OpenRead())
+                try
                 {
-                    // The last argument, false, means an existing file at that URL is not
-                    // overwritten.
-                    Microsoft.SharePoint.Client.File.SaveBinaryDirect(clientContext, destinationFileUrlRelative, fileStream, false);
-                    fileStream.Close();
+                    clientContext.AuthenticationSettings(_FileSystemImportSettings.AuthenticationSettings);
+                    if (clientContext.HasPendingRequest) { clientContext.ExecuteQueryDefaultRetry(); }
+
+                    // The target is the destination folder plus the local file name, for example
+                    // "/sites/a/Docs/" plus "x.pdf" gives "/sites/a/Docs/x.pdf".
+                    string destinationFileUrlRelative = String.Format(@"{0}{1}", UrlHelper.EnsureTrailingSlash(_FileSystemImportSettings.DestinationListSettings.DestinationFolderUrlRelative), _FileInfo.Name);
+                    using (FileStream fileStream = _FileInfo.OpenRead())
+                    {
+                        // The last argument, false, means an existing file at that URL is not
+                        // overwritten.
+                        Microsoft.SharePoint.Client.File.SaveBinaryDirect(clientContext, destinationFileUrlRelative, fileStream, false);
+                        fileStream.Close();
+                    }
                 }
-                // A new context is created and disposed for every file.
-                clientContext.Dispose();
+                finally
+                {
+                    // A new context is created and disposed for every file, whether or not it
+                    // was imported.
+                    clientContext.Dispose();
+                }
             }
         }
     }

@@ -200,9 +200,8 @@ namespace SPImportHelper.Import
                 catch (Exception ex)
                 {
                     ImportLogging.LogExceptionAsInformation(ex);
-                    // This indexer throws if SourceColumn is not a column of the row. That
-                    // exception escapes the catch and stops the row.
-                    ImportLogging.LogInformationMessage(string.Format("Source Column - {0} : Destintation Field - {1} : Source Value : {2}", importmapping.SourceColumn, importmapping.DestinationField, datarow[importmapping.SourceColumn].ToString()));
+                    // A SourceColumn that is not a column of the row is logged with an empty value.
+                    ImportLogging.LogInformationMessage(string.Format("Source Column - {0} : Destintation Field - {1} : Source Value : {2}", importmapping.SourceColumn, importmapping.DestinationField, datarow.Table.Columns.Contains(importmapping.SourceColumn) ? datarow[importmapping.SourceColumn].ToString() : string.Empty));
                 }
             }
         }
@@ -341,8 +340,9 @@ namespace SPImportHelper.Import
         protected virtual void SetListItemField(ImportMapping_ManagedMetaDataAutoAddCSOM importmapping, DataRow datarow, Field destinationfield)
         {
             string term = datarow[importmapping.SourceColumn].ToString().Trim();
-            TaxonomyField taxfield = _ClientContext.CastTo<TaxonomyField>(destinationfield);
+            TaxonomyField taxfield = _ClientContextUtility.CastTo<TaxonomyField>(destinationfield);
             _ClientContextUtility.Load(taxfield);
+            _ClientContextUtility.ExecuteQueryDefaultRetry();
 
             string termId = GetTermId(term, taxfield.TermSetId, _ClientContextUtility);
             Guid guid;
