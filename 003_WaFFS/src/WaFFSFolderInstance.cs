@@ -21,6 +21,12 @@ namespace WaFFS
         /// </summary>
         FileSystemWatcher filesystemwatcher = new FileSystemWatcher();
         System.Timers.Timer timer           = new System.Timers.Timer();
+
+        /// <summary>
+        /// Held while a file is imported, so the watcher and the poll never import the same file
+        /// at once.
+        /// </summary>
+        readonly object importlock = new object();
         
         /// <summary>
         /// Null until Start runs, so Stop and the log calls that read it assume Start has already
@@ -121,8 +127,7 @@ namespace WaFFS
         /// </summary>
         private void Resume_FileSystemWatcher()
         {
-            // Only checks for null, so this also re-enables a watcher that Stop has disabled if a
-            // poll is still running.
+            // Stop sets the watcher to null, so a poll still running after Stop does not resume it.
             if (!this.ResumingFileSystemWatcherPermitted())
             {
                 LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Not resuming to watch folder {0}", this.wasettings.watchedfolder));
@@ -150,6 +155,8 @@ namespace WaFFS
             {
                 LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Stopping file system watcher for folder {0}", this.wasettings.watchedfolder));
                 this.filesystemwatcher.EnableRaisingEvents = false;
+                this.filesystemwatcher.Dispose();
+                this.filesystemwatcher = null;
             }
             catch (Exception ex)
             {
@@ -263,9 +270,10 @@ namespace WaFFS
             LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Stopping folder polling for {0}", this.wasettings.watchedfolder));
             this.timer.Enabled = false;
             this.timer.Stop();
-            // After Dispose the field stays non-null, so the permitted checks below still pass for
-            // a stopped timer.
+            // The field is set to null after Dispose, so the permitted checks below fail for a
+            // stopped timer.
             this.timer.Dispose();
+            this.timer = null;
         }
 
 
@@ -275,16 +283,15 @@ namespace WaFFS
         /// </summary>
         void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // This check never fails once Start has run, because the timer field is always set by
-            // then.
+            // This check fails once Stop has set the timer field to null.
             if (!this.ProcessingTimerEventsPermitted())
             {
                 LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Folder polling abandoned as the processing of timer events is not permitted at this time."));
                 return;
             }
 
-            // Both sources are paused so the same file is not imported twice at once; the order is
-            // then reversed on resume.
+            // Both sources are paused so no new watcher events start during the poll; a file that
+            // the watcher is still importing is held by importlock in FileDetected.
             this.Pause_FileSystemWatcher();    //Prevents the filewatcher and the timer firing simultaneously
             this.Pause_Timer();
 
@@ -347,17 +354,20 @@ namespace WaFFS
         {                    
             LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("A new file was detected {0} by {1}",fileinfo.FullName, strDetectedBy));
 
-            try
-            {                
-                //Import the file to SharePoint
-                this.ImportSingleFile(fileinfo);
-            }
-            catch (Exception ex)
+            lock (this.importlock)
             {
-                LogForDotNet.LogForDotNet.LogErrorMessage(string.Format("Error importing file {0} by {1}", fileinfo.FullName, strDetectedBy));
-                // Any exception from the import, including a failed delete, moves the file aside
-                // with the message.
-                this.MoveErrorFile(fileinfo, ex.Message);
+                try
+                {                
+                    //Import the file to SharePoint
+                    this.ImportSingleFile(fileinfo);
+                }
+                catch (Exception ex)
+                {
+                    LogForDotNet.LogForDotNet.LogErrorMessage(string.Format("Error importing file {0} by {1}", fileinfo.FullName, strDetectedBy));
+                    // Any exception from the import, including a failed delete, moves the file aside
+                    // with the message.
+                    this.MoveErrorFile(fileinfo, ex.Message);
+                }
             }
 
         }
@@ -463,7 +473,7 @@ namespace WaFFS
         /// <returns></returns>
         private bool ProcessingTimerEventsPermitted()
         {
-            // Same test as ResumingTimerPermitted; both stay true after Stop_Timer disposes the
+            // Same test as ResumingTimerPermitted; both turn false once Stop_Timer has disposed the
             // timer.
             if (this.timer == null)
             {  return false ;}

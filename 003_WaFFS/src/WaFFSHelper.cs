@@ -32,10 +32,12 @@ namespace WaFFS
             
             //Load from xml and deserialise
             XmlSerializer xs = new XmlSerializer(typeof(waSettings));
-            // The stream is not closed if Deserialize throws, which keeps the settings file open.
-            System.IO.FileStream fs = new FileStream(strFileNameAndPath, FileMode.Open);
-            settings = (waSettings)xs.Deserialize(fs);
-            fs.Close();
+            // The stream is closed even if Deserialize throws, so a bad settings file stays free.
+            using (System.IO.FileStream fs = new FileStream(strFileNameAndPath, FileMode.Open))
+            {
+                settings = (waSettings)xs.Deserialize(fs);
+                fs.Close();
+            }
             return settings;
         }
     }
