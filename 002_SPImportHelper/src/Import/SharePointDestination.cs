@@ -277,7 +277,7 @@ namespace SPImportHelper.Import
             string term = datarow[importmapping.SourceColumn].ToString().Trim();
             string tField = string.Empty;
 
-            TermInfo termInfo = new TermInfo();
+            TermInfo termInfo;
 
             if (destinationfield.TypeAsString == "TaxonomyFieldTypeMulti")
                 termInfo = GetMultiTermInfoAutoAdd(_ClientContextUtility, _ClientContextUtility.Url, destinationfield, _FieldCollectionUtility, term, ref tField, _ListItem);
@@ -359,7 +359,6 @@ namespace SPImportHelper.Import
 
         protected virtual void SetListItemField(ImportMapping_Native importmapping, DataRow datarow, Field destinationfield)
         {
-            var value = datarow[importmapping.SourceColumn].ToString();
             // The cell's own object is passed through without conversion, so the server has to
             // accept its type for the field.
             _ListItem[destinationfield.InternalName] = datarow[importmapping.SourceColumn];
@@ -615,7 +614,7 @@ namespace SPImportHelper.Import
             // The sspId, termSetId and TextField values come from the field's SchemaXml
             // properties. If a property is absent, the matching value stays empty and is still
             // sent to the term service.
-            string termset = GetTerms(siteUrl, sspId.ToString(), termSetId.ToString());
+            string termset = GetTerms(siteUrl, sspId, termSetId);
 
             // Parse the TermSet XML
             XElement xmlData = XElement.Parse(termset);
@@ -626,7 +625,7 @@ namespace SPImportHelper.Import
                 .Where(t => t.Descendants("TL").Attributes("a32").First().Value.ToUpper() == term.ToUpper()).Select(t => t.Attribute("a9"));
 
             if (result != null && result.Count() > 0)
-                return result.First().Value.ToString();
+                return result.First().Value;
             else
                 return string.Empty;
         } 
@@ -638,7 +637,7 @@ namespace SPImportHelper.Import
             // the client time stamp and "0" as the version, and the service fills timeStamp, which
             // is then ignored. The term set is fetched again on every call, so every level of
             // every term costs one web service round trip.
-            string termxml = _Taxonomywebservice.GetTermSets(WrapXml(sspId.ToString()), WrapXml(termSetId.ToString()), CultureInfo.CurrentUICulture.LCID, WrapXml(DateTime.Now.ToUniversalTime().Ticks.ToString()), WrapXml("0"), out timeStamp);
+            string termxml = _Taxonomywebservice.GetTermSets(WrapXml(sspId), WrapXml(termSetId), CultureInfo.CurrentUICulture.LCID, WrapXml(DateTime.Now.ToUniversalTime().Ticks.ToString()), WrapXml("0"), out timeStamp);
                 
 
             return termxml;

@@ -58,7 +58,7 @@ namespace SPImportHelper.Import
         {
             // The name is the DestinationFileName column's text, used as it stands; a DBNull value
             // gives an empty name.
-            this._DestinationFolderName = String.Format("{0}", datarow[_DestinationSharePointSettings.SourceColumns.DestinationFileName].ToString());
+            this._DestinationFolderName = datarow[_DestinationSharePointSettings.SourceColumns.DestinationFileName].ToString();
         }
     }
 }

@@ -126,7 +126,7 @@ namespace SPImportHelper.Import
         /// <returns></returns>
         protected virtual void GetDestinationFolderName(DataRow datarow)
         {
-            this._DestinationFolderName = String.Format("{0}", datarow[_DestinationSharePointSettings.SourceColumns.DestinationFileName].ToString());
+            this._DestinationFolderName = datarow[_DestinationSharePointSettings.SourceColumns.DestinationFileName].ToString();
         }
     }
 }
