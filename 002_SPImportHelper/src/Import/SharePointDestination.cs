@@ -390,24 +390,24 @@ namespace SPImportHelper.Import
         }
         #endregion
 
-        #region Managedmetadata
+        #region Folders
         private void SetDestinationFolder(DataRow datarow)
         {
             if (datarow.Table.Columns.Contains(_DestinationSharePointSettings.SourceColumns.DestinationSubFolder) &&
                 datarow[_DestinationSharePointSettings.SourceColumns.DestinationSubFolder] != null &&
                 datarow[_DestinationSharePointSettings.SourceColumns.DestinationSubFolder].ToString() != string.Empty)
             {
-                string destintationfolderserverrelativeurl = string.Format("{0}/{1}", _RootFolder.ServerRelativeUrl, UrlHelper.GetStringAsSubDirectory(datarow[_DestinationSharePointSettings.SourceColumns.DestinationSubFolder].ToString()));
+                string destinationfolderserverrelativeurl = string.Format("{0}/{1}", _RootFolder.ServerRelativeUrl, UrlHelper.GetStringAsSubDirectory(datarow[_DestinationSharePointSettings.SourceColumns.DestinationSubFolder].ToString()));
 
                 // Consecutive rows bound for the same folder skip the folder checks. The
                 // comparison ignores case, matching how the server treats URLs.
-                if (destintationfolderserverrelativeurl.Equals(_DestinationFolder.ServerRelativeUrl, StringComparison.InvariantCultureIgnoreCase))
+                if (destinationfolderserverrelativeurl.Equals(_DestinationFolder.ServerRelativeUrl, StringComparison.InvariantCultureIgnoreCase))
                     return;
 
                 EnsureFolders(UrlHelper.GetStringAsSubDirectory(datarow[_DestinationSharePointSettings.SourceColumns.DestinationSubFolder].ToString()));
                 // The folder is loaded so that its ServerRelativeUrl is available to DataRow_Add
                 // and to the comparison made for the next row.
-                _DestinationFolder = _ClientContext.Web.GetFolderByServerRelativeUrl(destintationfolderserverrelativeurl);
+                _DestinationFolder = _ClientContext.Web.GetFolderByServerRelativeUrl(destinationfolderserverrelativeurl);
                 _ClientContext.Load(_DestinationFolder);
                 _ClientContext.ExecuteQueryDefaultRetry();
             }
@@ -549,24 +549,19 @@ namespace SPImportHelper.Import
             TermInfo termInfo = new TermInfo();
 
             string id = string.Empty;
-            string value = string.Empty;
-            string tValue = string.Empty;
-            object itemValue = null;
 
             var termId = _GetTermInfo(siteUrl, field, term, ref id);
             if (!String.IsNullOrEmpty(termId))
             {
                 // A value of "-1;#label|guid" is written in full to both the hidden text field and
                 // the taxonomy field.
-                value = "-1;#" + term + "|" + termId;
-                tValue = value;
-                itemValue = value;
+                string value = "-1;#" + term + "|" + termId;
 
                 // The id filled by _GetTermInfo is the field's TextField property, which holds the
                 // Guid of the hidden note field paired with the taxonomy field. Only its internal
                 // name is loaded.
                 Microsoft.SharePoint.Client.Field lqhiddenTextField = fields.GetById(new Guid(id));
-                context.Load(lqhiddenTextField, lqhiddenTextField => lqhiddenTextField.InternalName);
+                context.Load(lqhiddenTextField, f => f.InternalName);
 
                 // The time-out is set to 100000 ms, which is 100 seconds, on the shared utility
                 // context. It therefore also applies to every later query made through that
@@ -576,8 +571,8 @@ namespace SPImportHelper.Import
                 context.ExecuteQueryDefaultRetry();
 
                 termInfo.hiddenTextFieldInternalName = lqhiddenTextField.InternalName;
-                termInfo.itemValue = itemValue;
-                termInfo.termHTVal = tValue;
+                termInfo.itemValue = value;
+                termInfo.termHTVal = value;
                 termInfo.termid = termId;
                 return termInfo;
             }
