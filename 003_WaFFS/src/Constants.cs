@@ -11,7 +11,7 @@ namespace WaFFS
         public const string WaFFSFolderInstance_Settings_SearchPattern = "*.xml";
         #endregion
 
-        #region DetetedBy
+        #region DetectedBy
 
         public const string ProcessedByFileSystemWatcher = "FileSystemWatcher";
         public const string ProcessedByTimer = "Timer";

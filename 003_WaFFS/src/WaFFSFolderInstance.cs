@@ -220,7 +220,7 @@ namespace WaFFS
         /// </summary>
         private void Start_Timer()
         {
-            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Starting to poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes.ToString()));
+            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Starting to poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes));
                 
             //Ceate a new timer
             this.timer      = new System.Timers.Timer();
@@ -247,7 +247,7 @@ namespace WaFFS
                 return;
             }
                 
-            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Resuming to poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes.ToString()));
+            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Resuming to poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes));
             this.timer.Enabled = true;
         }
 
@@ -257,7 +257,7 @@ namespace WaFFS
         /// </summary>
         private void Pause_Timer()
         {
-            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Pausing poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes.ToString()));
+            LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Pausing poll folder {0} every {1} minutes", this.wasettings.watchedfolder, this.wasettings.pollingintervalminutes));
             this.timer.Enabled = false;
         }
 
@@ -286,7 +286,7 @@ namespace WaFFS
             // This check fails once Stop has set the timer field to null.
             if (!this.ProcessingTimerEventsPermitted())
             {
-                LogForDotNet.LogForDotNet.LogInformationMessage(string.Format("Folder polling abandoned as the processing of timer events is not permitted at this time."));
+                LogForDotNet.LogForDotNet.LogInformationMessage("Folder polling abandoned as the processing of timer events is not permitted at this time.");
                 return;
             }
 

@@ -28,7 +28,7 @@ namespace WaFFS
         /// </summary>
         public static waSettings LoadSettings(string strFileNameAndPath)
         {
-            waSettings settings = new waSettings();
+            waSettings settings;
             
             //Load from xml and deserialise
             XmlSerializer xs = new XmlSerializer(typeof(waSettings));

@@ -72,7 +72,7 @@ namespace WaFFS
         /// <summary>
         /// Whether full logging is enabled. It is important to note that full logging is applied 
         /// in all cases and it is the responsibility of the hosting application to specify the logging
-        /// level according to the log4net specifications
+        /// level in the trace listeners of its configuration
         /// </summary>
         public bool fulllogging
         {
